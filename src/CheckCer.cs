@@ -61,7 +61,7 @@ namespace CA_Manager
                 //3.2.Signature validity
                 try
                 {
-                    if (!si.ValidityErrors.ContainsKey(SignatureValidity.Valid))
+                    if (si.ValidityErrors.ContainsKey(SignatureValidity.Valid))
                         verifyDigitalSignDto.TinhTrang = si.ValidityErrors[SignatureValidity.Valid];
                     else
                     {

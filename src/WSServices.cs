@@ -3,6 +3,7 @@ using Crypto.X509;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -472,7 +473,7 @@ namespace CA_Manager
             PdfSigner pdfSigner = new PdfSigner(fi, certificate);
             pdfSigner.Location = "Hà Nội";
             pdfSigner.Reason = "Ký test";
-            pdfSigner.TsaUrl = "http://ca.gov.vn/tsa";
+            pdfSigner.TsaUrl = ConfigurationManager.AppSettings["TsaUrl"];
             try
             {
                var data = pdfSigner.SignByFile(1, 450, 700, 70, 70, 0);
