@@ -9,25 +9,26 @@ namespace CA_Manager
 {
     public class CheckCer
     {
-        public VerifyDigitalSignDto VerifyDigitalSign(string output)
+        public List<VerifyDigitalSignDto> VerifyDigitalSign(string output)
         {
-            VerifyDigitalSignDto verifyDigitalSignDto = new VerifyDigitalSignDto();
+            List<VerifyDigitalSignDto> verifyDigitalSignDto = new List<VerifyDigitalSignDto>();
             PdfVerifier pdfVerifier = new PdfVerifier(output);
             verifyDigitalSignDto = HandlingVerify(pdfVerifier);
             return verifyDigitalSignDto;
         }
 
 
-        public VerifyDigitalSignDto VerifyDigitalSign(byte[] output)
+        public List<VerifyDigitalSignDto> VerifyDigitalSign(byte[] output)
         {
-            VerifyDigitalSignDto verifyDigitalSignDto = new VerifyDigitalSignDto();
+            List<VerifyDigitalSignDto> verifyDigitalSignDto = new List<VerifyDigitalSignDto>();
             PdfVerifier pdfVerifier = new PdfVerifier(output);
             verifyDigitalSignDto = HandlingVerify(pdfVerifier);
             return verifyDigitalSignDto;
         }
 
-        private VerifyDigitalSignDto HandlingVerify(PdfVerifier verifier)
+        private List<VerifyDigitalSignDto> HandlingVerify(PdfVerifier verifier)
         {
+            List<VerifyDigitalSignDto> result = new List<VerifyDigitalSignDto>();
             VerifyDigitalSignDto verifyDigitalSignDto = new VerifyDigitalSignDto();
              
             verifier.AllowedOnlineChecking = true;
@@ -37,10 +38,15 @@ namespace CA_Manager
 
 
             if (signatures.Count <= 0)
+            {
                 verifyDigitalSignDto.NoiDung = "Văn bản chưa được ký số";
+                result.Add(verifyDigitalSignDto);
+            }
 
             foreach (SignatureInfo si in signatures)
             {
+                verifyDigitalSignDto = new VerifyDigitalSignDto();
+                result.Add(verifyDigitalSignDto);
                 //3.Hiển thị thông tin chữ ký
                 //3.1.Subject
                 string subject = string.Empty;
@@ -189,7 +195,7 @@ namespace CA_Manager
                         {
                             subject = "N/A";
                         }
-                        verifyDigitalSignDto.NgayDongDauThoiGian = string.Format("Chứng thư số TSA: {0}", subject);
+                        verifyDigitalSignDto.NgayDongDauThoiGian += string.Format(", Chứng thư số TSA: {0}", subject);
                     }
                 }
                 //3.8.Page of the signature
@@ -202,7 +208,7 @@ namespace CA_Manager
                     //Do nothing
                 }
             }
-            return verifyDigitalSignDto;
+            return result;
         }
     }
 }

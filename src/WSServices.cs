@@ -70,19 +70,20 @@ namespace CA_Manager
 
                 if (dataRequest.dataToSign != null)
                 {
-                    byte[] fi = Convert.FromBase64String(dataRequest.dataToSign.contentB64);
+                    byte[] fi = Convert.FromBase64String(dataRequest.dataToSign.contentB64 ?? "");
                     dataResponse = startSignProcess(dataRequest);
                 }
                 else
                 {
                     logRepository.Save("Ký thất bại: File input = null","","");
                     Send("Fail");
+                    return;
                 }
             }
             catch (Exception exception)
             {
                 Send(exception.Message);
-                
+                return;
             }
             
             var data = JsonConvert.SerializeObject(dataResponse);
@@ -210,7 +211,8 @@ namespace CA_Manager
                     return chuThe;
                 }
 
-                chuThe = listField[0].Substring(listField[0].IndexOf("cn=") + 3, listField[0].Length - (listField[0].IndexOf("cn=") + 3)).Trim();
+                var email = listField.Select(f => f.Trim()).FirstOrDefault(f => f.StartsWith("e="));
+                chuThe = email == null ? chuThe : email.Substring(2);
 
             }
             catch (Exception e)
@@ -269,7 +271,7 @@ namespace CA_Manager
                             NgayHieuLuc = certificate.NotBefore.ToString("dd/MM/yyyy"),
                             Serial = certificate.SerialNumber,
                             PublicKey = certificate.GetPublicKeyString(),
-                            cert = Encoding.ASCII.GetString(arrCert),
+                            cert = Convert.ToBase64String(arrCert),
                             NhaCungCap = getCN(certificate.Issuer),
                             Email = getEmail(certificate.Subject),
                             TenCongTy = getDonVi(certificate.Subject)+"-"+getCoQuan(certificate.Subject)
@@ -408,7 +410,7 @@ namespace CA_Manager
             {
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
-                
+                store.Close();
                 
                 System.Security.Cryptography.RSACryptoServiceProvider rsa = ((System.Security.Cryptography.RSACryptoServiceProvider)cert.PrivateKey);
                 if (rsa == null)

@@ -19,13 +19,13 @@ namespace CA_Manager.Tests
         {
             var path = Path.Combine(Pki.Folder, "unsigned.pdf");
             File.WriteAllBytes(path, Pki.MakePdf());
-            Assert.Equal("Văn bản chưa được ký số", new CheckCer().VerifyDigitalSign(path).NoiDung);
+            Assert.Equal("Văn bản chưa được ký số", Assert.Single(new CheckCer().VerifyDigitalSign(path)).NoiDung);
         }
 
         [Fact]
         public void SignatureWithoutTimestampIsValidButNotConfirmed()
         {
-            var result = new CheckCer().VerifyDigitalSign(_signed);
+            var result = Assert.Single(new CheckCer().VerifyDigitalSign(_signed));
             Assert.Equal("Signature1: Ky boi Nguyen Van A", result.TenCongTy);
             Assert.Equal("Chữ ký hợp lệ", result.TinhTrang);
             Assert.Equal("Chứng thư số hợp lệ", result.PhapLy);
@@ -39,7 +39,7 @@ namespace CA_Manager.Tests
         {
             var text = Encoding.GetEncoding("ISO-8859-1");
             var changed = text.GetBytes(text.GetString(_signed).Replace("Hop dong", "Hop dang"));
-            var result = new CheckCer().VerifyDigitalSign(changed);
+            var result = Assert.Single(new CheckCer().VerifyDigitalSign(changed));
             Assert.Equal("Chữ ký không hợp lệ", result.NoiDung);
             Assert.Equal("Nội dung văn bản đã bị thay đổi sau khi ký", result.TinhTrang);
         }

@@ -163,7 +163,7 @@ namespace CA_Manager.Tests
             return output.ToArray();
         }
 
-        // Sends one request to the started server and returns the first answers.
+        // Sends one request to the started server and returns its answers, which must be count in all.
         public static List<string> Ask(string request, int count)
         {
             var answers = new BlockingCollection<string>();
@@ -172,12 +172,15 @@ namespace CA_Manager.Tests
                 socket.OnMessage += (sender, e) => answers.Add(e.Data);
                 socket.Connect();
                 socket.Send(request);
-                return Enumerable.Range(0, count).Select(i =>
+                var result = Enumerable.Range(0, count).Select(i =>
                 {
                     string answer;
                     Assert.True(answers.TryTake(out answer, 60000), "Khong co tra loi");
                     return answer;
                 }).ToList();
+                Thread.Sleep(1000);
+                Assert.Empty(answers);
+                return result;
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography.X509Certificates;
 using CA_Manager.Dto;
 using Newtonsoft.Json;
 using Xunit;
@@ -26,20 +27,21 @@ namespace CA_Manager.Tests
         [Fact]
         public void InfoReturnsTheChosenCertificate()
         {
-            var response = Request("{\"type\":\"info\",\"contentB64\":\"\"}");
+            var response = Request("{\"type\":\"info\"}");
             var info = JsonConvert.DeserializeObject<VerifyDigitalSignDto>(response.ctsInfo);
             Assert.Equal("200", response.codeStatus);
             Assert.Equal("Lấy thông tin cts thành công", response.messageNotify);
             Assert.Equal("nguyen van a", info.ChuThe);
             Assert.Equal("nva@abc.vn", info.Email);
             Assert.Equal(_pki.Signer.SerialNumber, info.Serial);
+            Assert.Equal(_pki.Signer.Thumbprint, new X509Certificate2(Convert.FromBase64String(info.cert)).Thumbprint);
         }
 
         [Fact]
         public void SignReturnsThePdfSignedByTheChosenCertificate()
         {
             var response = Request("{\"type\":\"sign\",\"serial\":\"" + _pki.Signer.SerialNumber + "\",\"contentB64\":\"" + Convert.ToBase64String(Pki.MakePdf()) + "\"}");
-            var result = new CheckCer().VerifyDigitalSign(Convert.FromBase64String(response.dataSigned));
+            var result = Assert.Single(new CheckCer().VerifyDigitalSign(Convert.FromBase64String(response.dataSigned)));
             Assert.Equal("200", response.codeStatus);
             Assert.Equal("Signature1: Ky boi Nguyen Van A", result.TenCongTy);
             Assert.Equal("Chữ ký trên trang 1", result.ViTriKy);
