@@ -9,21 +9,15 @@ namespace CA_Manager
 {
     public class CheckCer
     {
-        public List<VerifyDigitalSignDto> VerifyDigitalSign(string output)
+        public List<VerifyDigitalSignDto> VerifyDigitalSign(string path)
         {
-            List<VerifyDigitalSignDto> verifyDigitalSignDto = new List<VerifyDigitalSignDto>();
-            PdfVerifier pdfVerifier = new PdfVerifier(output);
-            verifyDigitalSignDto = HandlingVerify(pdfVerifier);
-            return verifyDigitalSignDto;
+            return HandlingVerify(new PdfVerifier(path));
         }
 
 
-        public List<VerifyDigitalSignDto> VerifyDigitalSign(byte[] output)
+        public List<VerifyDigitalSignDto> VerifyDigitalSign(byte[] pdf)
         {
-            List<VerifyDigitalSignDto> verifyDigitalSignDto = new List<VerifyDigitalSignDto>();
-            PdfVerifier pdfVerifier = new PdfVerifier(output);
-            verifyDigitalSignDto = HandlingVerify(pdfVerifier);
-            return verifyDigitalSignDto;
+            return HandlingVerify(new PdfVerifier(pdf));
         }
 
         private List<VerifyDigitalSignDto> HandlingVerify(PdfVerifier verifier)
@@ -33,8 +27,7 @@ namespace CA_Manager
              
             verifier.AllowedOnlineChecking = true;
 
-            List<SignatureInfo> signatures;
-            signatures = verifier.Verify();
+            List<SignatureInfo> signatures = verifier.Verify();
 
 
             if (signatures.Count <= 0)
@@ -47,8 +40,8 @@ namespace CA_Manager
             {
                 verifyDigitalSignDto = new VerifyDigitalSignDto();
                 result.Add(verifyDigitalSignDto);
-                //3.Hiển thị thông tin chữ ký
-                //3.1.Subject
+                //Hiển thị thông tin chữ ký
+                //Subject
                 string subject = string.Empty;
                 CertInfo cer = null;
                 bool inValidSignature = false;
@@ -64,7 +57,7 @@ namespace CA_Manager
                 }
                 verifyDigitalSignDto.TenCongTy = string.Format("{0}: Ky boi {1}", si.SignatureName, subject);
                   
-                //3.2.Signature validity
+                //Signature validity
                 try
                 {
                     if (si.ValidityErrors.ContainsKey(SignatureValidity.Valid))
@@ -79,7 +72,7 @@ namespace CA_Manager
                 {
                     verifyDigitalSignDto.TinhTrang = "Lấy thông tin tình trạng thất bại. Lỗi: " + ex.Message;
                 }
-                //3.3.Certificate validity
+                //Certificate validity
                 try
                 {
 
@@ -89,7 +82,7 @@ namespace CA_Manager
                         verifyDigitalSignDto.PhapLy = si.ValidityErrors[SignatureValidity.Invalid];
                         inValidSignature = true;
                     }
-                    else //Check singer information, however, this information may not be displayed for user 
+                    else //Check signer information, however, this information may not be displayed for user 
                     {
                         if (si.ValidityErrors.ContainsKey(SignatureValidity.NoValidityConfirmationCRL))
                         {
@@ -109,7 +102,7 @@ namespace CA_Manager
                 {
                     verifyDigitalSignDto.PhapLy = "Lấy thông tin pháp lý thất bại. Lỗi: " + ex.Message;
                 }
-                //3.4.TimeStamp validity (for signatures with TimeStamp only)
+                //TimeStamp validity (for signatures with TimeStamp only)
                 try
                 {
                     if (si.ValidityErrors.ContainsKey(SignatureValidity.NoTimeStamp))
@@ -153,7 +146,7 @@ namespace CA_Manager
                     verifyDigitalSignDto.NoiDung = "Chữ ký không hợp lệ";
                 else
                     verifyDigitalSignDto.NoiDung = "Không đủ thông tin xác thực";
-                //3.5.Signing time
+                //Signing time
                 if (!si.IsTsp)
                 {
                     try
@@ -171,7 +164,7 @@ namespace CA_Manager
                 {
                     verifyDigitalSignDto.ThoiGianKy = "Chữ ký là dấu thời gian";
                 }
-                //3.6.TimeStamp time
+                //TimeStamp time
                 if (!si.ValidityErrors.ContainsKey(SignatureValidity.NoTimeStamp))
                 {
                     try
@@ -184,7 +177,7 @@ namespace CA_Manager
                         subject = "N/A";
                     }
                     verifyDigitalSignDto.NgayDongDauThoiGian = string.Format("Giá trị dấu thời gian : {0}", subject);
-                    //3.7.TimeStamp certificate information
+                    //TimeStamp certificate information
                     if (!si.IsTsp)
                     {
                         try
@@ -198,7 +191,7 @@ namespace CA_Manager
                         verifyDigitalSignDto.NgayDongDauThoiGian += string.Format(", Chứng thư số TSA: {0}", subject);
                     }
                 }
-                //3.8.Page of the signature
+                //Page of the signature
                 try
                 {
                     verifyDigitalSignDto.ViTriKy = string.Format("Chữ ký trên trang {0}", si.PageIndex.ToString());
