@@ -139,14 +139,14 @@ namespace CA_Manager
         public string getDonVi(string subject)
         {
             subject = subject.ToLower().Replace("\"","");
-            string chuThe = "";
+            string donVi = "";
             var listField = subject.Split(',');
             try
             {
                 var index = subject.IndexOf("cn=");
                 if (index < 0)
                 {
-                    return chuThe;
+                    return donVi;
                 }
 
                 for (int i = 0; i < listField.Count(); i++)
@@ -155,7 +155,7 @@ namespace CA_Manager
                     {
                         continue;
                     }
-                    chuThe = listField[i].Substring(listField[i].IndexOf("ou=") + 3, listField[i].Length - (listField[i].IndexOf("ou=") + 3)).Trim();
+                    donVi = listField[i].Substring(listField[i].IndexOf("ou=") + 3, listField[i].Length - (listField[i].IndexOf("ou=") + 3)).Trim();
                     break;
                 }
 
@@ -164,21 +164,21 @@ namespace CA_Manager
             {
             }
 
-            return chuThe;
+            return donVi;
         }
         
 
         public string getCoQuan(string subject)
         {
             subject = subject.ToLower().Replace("\"","");
-            string chuThe = "";
+            string coQuan = "";
             var listField = subject.Split(',');
             try
             {
                 var index = subject.IndexOf("cn=");
                 if (index < 0)
                 {
-                    return chuThe;
+                    return coQuan;
                 }
 
                 for (int i = 0; i < listField.Count(); i++)
@@ -187,7 +187,7 @@ namespace CA_Manager
                     {
                         continue;
                     }
-                    chuThe = listField[i].Substring(listField[i].IndexOf("o=") + 2, listField[i].Length - (listField[i].IndexOf("o=") + 2)).Trim();
+                    coQuan = listField[i].Substring(listField[i].IndexOf("o=") + 2, listField[i].Length - (listField[i].IndexOf("o=") + 2)).Trim();
                     break;
                 }
 
@@ -195,31 +195,31 @@ namespace CA_Manager
             catch (Exception e)
             {
             }
-            return chuThe;
+            return coQuan;
         }
         
         public string getEmail(string subject)
         {
             subject = subject.ToLower().Replace("\"","");
-            string chuThe = "";
+            string email = "";
             var listField = subject.Split(',');
             try
             {
                 var index = subject.IndexOf("cn=");
                 if (index < 0)
                 {
-                    return chuThe;
+                    return email;
                 }
 
-                var email = listField.Select(f => f.Trim()).FirstOrDefault(f => f.StartsWith("e="));
-                chuThe = email == null ? chuThe : email.Substring(2);
+                var field = listField.Select(f => f.Trim()).FirstOrDefault(f => f.StartsWith("e="));
+                email = field == null ? email : field.Substring(2);
 
             }
             catch (Exception e)
             {
             }
 
-            return chuThe;
+            return email;
         }
         public DataResponse startSignProcess(DataRequest dataRequest)
         {
