@@ -65,12 +65,11 @@ namespace CA_Manager
 
             try
             {
-                var inputData = e.Data;
-                var dataRequest = Newtonsoft.Json.JsonConvert.DeserializeObject<DataRequest>(inputData);
+                var dataRequest = JsonConvert.DeserializeObject<DataRequest>(e.Data);
 
                 if (dataRequest.dataToSign != null)
                 {
-                    byte[] fi = Convert.FromBase64String(dataRequest.dataToSign.contentB64 ?? "");
+                    Convert.FromBase64String(dataRequest.dataToSign.contentB64 ?? "");
                     dataResponse = startSignProcess(dataRequest);
                 }
                 else
@@ -331,7 +330,7 @@ namespace CA_Manager
             };
         }
 
-        public string VerifyCert(X509Certificate2 cert, CA_Manager.Dto.VerifyDigitalSignDto thongTin)
+        public string VerifyCert(X509Certificate2 cert, Dto.VerifyDigitalSignDto thongTin)
         {
             CertChecker certChecker = new CertChecker(cert, DateTime.Now, true, false, null);
             certChecker.CheckingViaOcsp = false;
@@ -412,7 +411,7 @@ namespace CA_Manager
                 store.Open(OpenFlags.ReadOnly);
                 store.Close();
                 
-                System.Security.Cryptography.RSACryptoServiceProvider rsa = ((System.Security.Cryptography.RSACryptoServiceProvider)cert.PrivateKey);
+                RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)cert.PrivateKey;
                 if (rsa == null)
                 {
                     throw new Exception("Có lỗi xảy ra trong quá trình thực hiện");
@@ -434,8 +433,7 @@ namespace CA_Manager
             PdfSigner pdfSigner = new PdfSigner(fi, cert);
             try
             {
-                var data = pdfSigner.SignByFile(1, 450, 700, 70, 70, 0);
-                return data;
+                return pdfSigner.SignByFile(1, 450, 700, 70, 70, 0);
             }
             catch (Exception exception)
             {
@@ -478,8 +476,7 @@ namespace CA_Manager
             pdfSigner.TsaUrl = ConfigurationManager.AppSettings["TsaUrl"];
             try
             {
-               var data = pdfSigner.SignByFile(1, 450, 700, 70, 70, 0);
-               return data;
+               return pdfSigner.SignByFile(1, 450, 700, 70, 70, 0);
             }
             catch (Exception exception)
             {
